@@ -39,8 +39,8 @@ namespace TrueSight {
                 foreach (string file in Files) using (Stream data =
                     Assembly.GetExecutingAssembly()
                     .GetManifestResourceStream(file))
-                using (FileStream define = new FileStream(
-                       Path.Combine(stage, file), FileMode.CreateNew)) data.CopyTo(define);
+                using (FileStream copy = new FileStream(
+                       Path.Combine(stage, file), FileMode.CreateNew)) data.CopyTo(copy);
                 // A fresh install gets its receipt in the stage and is moved whole, so dest never
                 // exists half-written.
                 if (!Directory.Exists(dest)) {
@@ -50,13 +50,13 @@ namespace TrueSight {
                 // it.
                 RequireReceipt(dest);
                 foreach (string file in Files) {
-                    string load = Path.Combine(stage, file),
-                        define = Path.Combine(dest, file);
-                    RejectLink(define);
+                    string staged = Path.Combine(stage, file),
+                        installed = Path.Combine(dest, file);
+                    RejectLink(installed);
                     // Existing files are swapped in with File.Replace; missing ones are moved,
                     // which also repairs a partly deleted install.
-                    if (File.Exists(define)) File.Replace(load, define, null);
-                    else File.Move(load, define); }
+                    if (File.Exists(installed)) File.Replace(staged, installed, null);
+                    else File.Move(staged, installed); }
             } finally { if (Directory.Exists(stage)) {
                           foreach (string file in Files)
                               File.Delete(Path.Combine(stage, file));
