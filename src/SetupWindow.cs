@@ -78,7 +78,7 @@ namespace TrueSight {
             RequireReceipt(dest);
             // Every file is checked for links before any is deleted, so a refusal leaves the
             // folder untouched.
-            foreach (string file in Files) RejectLink(Path.Combine(dest, file)) ;
+            foreach (string file in Files) RejectLink(Path.Combine(dest, file));
             foreach (string file in Files) File.Delete(Path.Combine(dest, file));
             File.Delete(Path.Combine(dest, ".truesight-owner"));
             // The folder is deleted only when empty, so anything the user added keeps it in place.
